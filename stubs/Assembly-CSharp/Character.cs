@@ -109,9 +109,12 @@ public class Character
 
     public int Level { get; set; } = 1;
 
+    // The experience earned in all; level L is reached at 50 x L x (L - 1), so a level takes 100 x
+    // its number more than the one before.
     public float Experience { get; set; }
 
-    public float ExpForNextLevel => 100f * Level;
+    // What is still needed for the next level.
+    public float ExpForNextLevel => 50f * Level * (Level + 1) - Experience;
 
     public int UnspentStatPoints { get; set; }
 
@@ -181,9 +184,8 @@ public class Character
     public void CheckNewLevel()
     {
         int before = Level;
-        while (Experience >= ExpForNextLevel)
+        while (ExpForNextLevel <= 0f)
         {
-            Experience -= ExpForNextLevel;
             Level++;
             UnspentStatPoints += StatPointsPerLevel;
         }
