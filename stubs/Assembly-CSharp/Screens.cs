@@ -47,8 +47,6 @@ public class InventoryManager : MonoBehaviour
 {
     public List<StatRow> StatRows = new List<StatRow>();
 
-    public Character Character { get; private set; }
-
     public static void AddStatToCharacter(Character character, CharacterAttribute attribute, int amount)
     {
         if (character.UnspentStatPoints < amount)
@@ -60,13 +58,9 @@ public class InventoryManager : MonoBehaviour
         character.RaiseAttribute(attribute.ID, amount);
     }
 
-    public void Initialize(Character character) => Character = character;
+    public void Initialize(Character character) => UpdateStatRows(character);
 
-    public void RefreshCharacter(Character character, bool keepTab)
-    {
-        Character = character;
-        UpdateStatRows(character);
-    }
+    public void RefreshCharacter(Character character, bool keepTab) => UpdateStatRows(character);
 
     public void UpdateStatRows(Character character) =>
         StatRows = StatRow.Fill(character, "MaxHealth", "MaxMana", "AbilityPower", "Armor", "MagicArmor",
