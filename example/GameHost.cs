@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -140,7 +141,7 @@ namespace RoguelikeScaling.Example
             return hero;
         }
 
-        private static string Rows(string title, System.Collections.Generic.IEnumerable<StatRow> rows) =>
+        private static string Rows(string title, IEnumerable<StatRow> rows) =>
             title + ":" + string.Concat(rows.Select(r => $"{Environment.NewLine}  {r.AttributeID,-14} {r.Text}"));
     }
 }
