@@ -1,49 +1,38 @@
-using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 
 namespace RoguelikeScaling.Patches
 {
     /// <summary>
-    /// The optional enemy tail: past the enemy pivot, enemy health and power compound on top of the
-    /// game's own curve.
+    /// The optional enemy tail: past the enemy pivot, enemy health (GetAIHealth) and power
+    /// (GetAIPower) compound on top of the game's own curve.
     /// </summary>
-    internal static class EnemyTail
+    [HarmonyPatch]
+    internal static class EnemyTailPatch
     {
-        // The signatures of Character.GetAIHealth and Character.GetAIPower; the level comes first.
-        internal static readonly Type[] HealthParameters =
-            { typeof(int), typeof(float), typeof(int), typeof(float), typeof(float), typeof(float), typeof(int), typeof(bool) };
+        private static bool Prepare() => TargetMethods().Any();
 
-        internal static readonly Type[] PowerParameters =
-            { typeof(int), typeof(float), typeof(float), typeof(int), typeof(float), typeof(float), typeof(int), typeof(bool) };
+        // The 8-parameter signatures of the two static methods; the level comes first.
+        private static IEnumerable<MethodBase> TargetMethods() =>
+            new[]
+            {
+                TargetLookup.Find("Character", "GetAIHealth", typeof(int), typeof(float), typeof(int), typeof(float),
+                    typeof(float), typeof(float), typeof(int), typeof(bool)),
+                TargetLookup.Find("Character", "GetAIPower", typeof(int), typeof(float), typeof(float), typeof(int),
+                    typeof(float), typeof(float), typeof(int), typeof(bool)),
+            }.Where(m => m != null);
 
-        internal static float Multiplier(int level, float growthPerLevel)
+        private static void Postfix(MethodBase __originalMethod, int __0, ref float __result)
         {
-            bool applies = ScalingConfig.Enabled.Value && ScalingConfig.AiTailEnabled.Value
-                && (!ScalingConfig.RoguelikeOnly.Value || RunGate.IsRoguelike());
-            return applies ? CurveMath.Compound(level, growthPerLevel, ScalingConfig.AiPivotLevel.Value) : 1f;
+            if (!ScalingConfig.Enabled.Value || !ScalingConfig.AiTailEnabled.Value
+                || (ScalingConfig.RoguelikeOnly.Value && !RunGate.IsRoguelike())) return;
+
+            float growth = __originalMethod.Name == "GetAIHealth"
+                ? ScalingConfig.AiHealthGrowthPerLevel.Value
+                : ScalingConfig.AiDamageGrowthPerLevel.Value;
+            __result *= CurveMath.Compound(__0, growth, ScalingConfig.AiPivotLevel.Value);
         }
-    }
-
-    [HarmonyPatch]
-    internal static class EnemyHealthTailPatch
-    {
-        private static bool Prepare() => TargetMethod() != null;
-
-        private static MethodBase TargetMethod() => TargetLookup.Find("Character", "GetAIHealth", EnemyTail.HealthParameters);
-
-        private static void Postfix(int __0, ref float __result) =>
-            __result *= EnemyTail.Multiplier(__0, ScalingConfig.AiHealthGrowthPerLevel.Value);
-    }
-
-    [HarmonyPatch]
-    internal static class EnemyPowerTailPatch
-    {
-        private static bool Prepare() => TargetMethod() != null;
-
-        private static MethodBase TargetMethod() => TargetLookup.Find("Character", "GetAIPower", EnemyTail.PowerParameters);
-
-        private static void Postfix(int __0, ref float __result) =>
-            __result *= EnemyTail.Multiplier(__0, ScalingConfig.AiDamageGrowthPerLevel.Value);
     }
 }
