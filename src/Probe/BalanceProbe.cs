@@ -367,10 +367,9 @@ namespace RoguelikeScaling.Probe
                 float expBefore = SafeF(() => hero.Experience);
                 try
                 {
-                    // Twice the remaining requirement is granted so that a single call reliably
-                    // crosses the threshold. It can overshoot by more than one level, and the row
-                    // then records hero.Level, not target.
-                    hero.GiveExperience(hero.ExpForNextLevel * 2f, false);
+                    // Exactly the remaining requirement is granted, so a single call crosses one
+                    // threshold and the row is measured at target.
+                    hero.GiveExperience(hero.ExpForNextLevel, false);
                 }
                 catch (Exception e)
                 {
@@ -612,13 +611,13 @@ namespace RoguelikeScaling.Probe
         private static int ActivateAncestors(Transform transform)
         {
             int activated = 0;
-            // The walk climbs from the window upward and stops at the first ancestor that is
-            // already active itself. Any inactive objects above that point stay inactive.
+            // The walk climbs from the window to the root and activates every object on the way
+            // that is inactive itself.
             for (Transform t = transform; t != null && t.gameObject != null; t = t.parent)
             {
                 if (t.gameObject.activeSelf)
                 {
-                    break;
+                    continue;
                 }
 
                 t.gameObject.SetActive(true);
@@ -769,8 +768,7 @@ namespace RoguelikeScaling.Probe
 
         private static Row ReadRow(Character hero)
         {
-            // The curve is computed from the level the hero actually has, which can be higher than
-            // target after an overshoot.
+            // The curve is computed from the level the hero actually has.
             int level = hero.Level;
 
             // The multiplier the mod applies at this level, so each modded
