@@ -24,10 +24,10 @@ namespace RoguelikeScaling
         // Dictionary-cached (float)Math.Pow((1 + rate)^(level - pivot)). See header.
         internal static float Compound(int level, float growthPerLevel, int pivot)
         {
-            int years = level - pivot;
+            int levelsPastPivot = level - pivot;
             // Levels at or below the pivot, and any rate of zero or less, give exactly 1. With
             // pivot 5, levels 1 to 5 are untouched and level 6 is the first to get 1 + rate.
-            if (years <= 0 || growthPerLevel <= 0f) return 1f;
+            if (levelsPastPivot <= 0 || growthPerLevel <= 0f) return 1f;
 
             // Key on the scaled rate plus the two ints. A single int key would collide.
             long key = ((long)(growthPerLevel * 100_000f) << 32)
@@ -40,7 +40,7 @@ namespace RoguelikeScaling
             // The power is computed in double and then narrowed to float. For example, rate 0.02
             // at level 10 with pivot 5 gives 1.02^5 ≈ 1.104, and weapon rate 0.055 at level 10
             // with pivot 0 gives 1.055^10 ≈ 1.708.
-            float value = (float)Math.Pow(1f + growthPerLevel, years);
+            float value = (float)Math.Pow(1f + growthPerLevel, levelsPastPivot);
             // The clear happens before the insert, so the new value always survives the reset.
             if (Cache.Count >= CacheLimit) Cache.Clear();
             Cache[key] = value;
