@@ -99,7 +99,7 @@ namespace RoguelikeScaling.Probe
 
             // Never run where an in-progress run or a broken roguelike
             // character could be overwritten. Refuse and say so.
-            if (!RefusesToTouchRealSave(log))
+            if (!SaveFolderIsSafe(log))
             {
                 return;
             }
@@ -120,7 +120,7 @@ namespace RoguelikeScaling.Probe
         /// save folder holds a roguelike character whose
         /// CharacterPresetFileGuid is empty. Returns true if the probe is
         /// safe to run.
-        private static bool RefusesToTouchRealSave(ManualLogSource log)
+        private static bool SaveFolderIsSafe(ManualLogSource log)
         {
             string savesRoot = Try(() => Application.persistentDataPath);
             if (string.IsNullOrEmpty(savesRoot))
